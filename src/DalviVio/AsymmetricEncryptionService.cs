@@ -33,16 +33,16 @@ namespace DalviVio
             File.WriteAllBytes(fileName + "_encryptedIV.bin", IVEncripted);
 
             // Vérifie l'existence du dossier encrypted
-            if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "staging\\encrypted"))
+            if (!Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted")))
             {
-                Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "staging\\encrypted");
+                Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted"));
             }
-            File.Move(fileName + "_encryptedKey.bin", AppDomain.CurrentDomain.BaseDirectory + "staging\\encrypted\\" + fileName + "_encryptedKey.bin");
-            File.Move(fileName + "_encryptedIV.bin", AppDomain.CurrentDomain.BaseDirectory + "staging\\encrypted\\" + fileName + "_encryptedIV.bin");
+            File.Move(fileName + "_encryptedKey.bin", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", fileName + "_encryptedKey.bin"));
+            File.Move(fileName + "_encryptedIV.bin", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", fileName + "_encryptedIV.bin"));
         }
         static public String GetPublicKey()
         {
-            String path = AppDomain.CurrentDomain.BaseDirectory + "\\configuration\\configuration.json";
+            String path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration", "configuration.json");
             String Public_Key = "";
             if (File.Exists(path))
             {

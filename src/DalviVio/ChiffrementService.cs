@@ -98,7 +98,7 @@ namespace DalviVio
             //Récupère La configuration du chiffrement à partir du fichier de config 
             try
             {
-                String path = AppDomain.CurrentDomain.BaseDirectory + "\\configuration\\configuration.json";
+                String path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration", "configuration.json");
                 SymObj retour = new SymObj();
                 if (File.Exists(path))
                 {
