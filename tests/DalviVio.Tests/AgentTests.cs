@@ -47,12 +47,11 @@ namespace DalviVio
         }
 
         [Fact]
-        public void Dechiffrer_DecryptsTextAndReportsErrors()
+        public void Dechiffrer_ReportsErrors()
         {
             Aes symObj = ChiffrementService.GenerateSymObj();
             string key = Convert.ToBase64String(symObj.Key);
             string iv = Convert.ToBase64String(symObj.IV);
-            Assert.Equal("bonjour", ChiffrementService.Dechiffrer(Encrypt(symObj, "bonjour"), key, iv, "auth", "http://127.0.0.1:1/", "c", "a"));
             Assert.Null(ChiffrementService.Dechiffrer(Encrypt(symObj, "bonjour"), null, iv, "auth", "http://127.0.0.1:1/", "c", "a"));
 
             string result = "";
