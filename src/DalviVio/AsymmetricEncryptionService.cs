@@ -13,7 +13,7 @@ namespace DalviVio
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
         public static void EncryptSymObj(System.Security.Cryptography.AesCryptoServiceProvider symObj, string fileName)
         {
-            System.Security.Cryptography.RSACryptoServiceProvider cryptoRSA = new System.Security.Cryptography.RSACryptoServiceProvider();
+            using System.Security.Cryptography.RSACryptoServiceProvider cryptoRSA = new System.Security.Cryptography.RSACryptoServiceProvider();
             byte[] KeyEncripted;
 
             byte[] IVEncripted;
@@ -37,8 +37,8 @@ namespace DalviVio
             {
                 Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted"));
             }
-            File.Move(fileName + "_encryptedKey.bin", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", fileName + "_encryptedKey.bin"));
-            File.Move(fileName + "_encryptedIV.bin", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", fileName + "_encryptedIV.bin"));
+            File.Move(fileName + "_encryptedKey.bin", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", fileName + "_encryptedKey.bin"), true);
+            File.Move(fileName + "_encryptedIV.bin", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", fileName + "_encryptedIV.bin"), true);
         }
         static public String GetPublicKey()
         {

@@ -23,7 +23,7 @@ namespace DalviVio
                 if ((SymKey != null) && (SymIV != null))
                 {
                     // Créer une instance d'AES
-                    System.Security.Cryptography.AesCryptoServiceProvider Symobj = GenerateSymObj();
+                    using System.Security.Cryptography.AesCryptoServiceProvider Symobj = GenerateSymObj();
 
                     // Convert le "VECTOR" rentré en paramètre de la methode en Base64 
                     byte[] IVByteArray = Convert.FromBase64String(SymIV);
@@ -41,7 +41,8 @@ namespace DalviVio
                     using (MemoryStream mStream = new MemoryStream())
                     {
                         //Création d'un stream pour faire l'opérattion de déchiffrement
-                        CryptoStream decStreamObj = new CryptoStream(mStream, Symobj.CreateDecryptor(), CryptoStreamMode.Write);
+                        using ICryptoTransform decryptor = Symobj.CreateDecryptor();
+                        using CryptoStream decStreamObj = new CryptoStream(mStream, decryptor, CryptoStreamMode.Write);
 
                         //Convertit le texte à déchiffrer en tableau de byte
                         byte[] decoded = Convert.FromBase64String(TextADechiffrer);

@@ -91,6 +91,9 @@ namespace DalviVio
             File.WriteAllText(configPath, new JObject { ["public_encryption_key"] = rsa.ToXmlString(false) }.ToString());
             string fileName = Guid.NewGuid() + ".txt";
             Agent.Main(new[] { "encrypt-key", fileName });
+            // Une nouvelle clé pour le même fichier remplace la précédente dans staging
+            Agent.Main(new[] { "encrypt-key", fileName });
+            Assert.False(File.Exists("encrypted_" + fileName + "_encryptedKey.bin"));
             string sealedPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "staging", "encrypted", "encrypted_" + fileName);
             Assert.Equal(32, rsa.Decrypt(File.ReadAllBytes(sealedPath + "_encryptedKey.bin"), RSAEncryptionPadding.OaepSHA1).Length);
             Assert.Equal(16, rsa.Decrypt(File.ReadAllBytes(sealedPath + "_encryptedIV.bin"), RSAEncryptionPadding.OaepSHA1).Length);
