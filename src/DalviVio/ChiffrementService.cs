@@ -51,9 +51,6 @@ namespace DalviVio
                         decStreamObj.Write(decoded, 0, decoded.Length);
                         decStreamObj.FlushFinalBlock();
 
-                        StreamWriter swriterObj = new StreamWriter(mStream);
-                        swriterObj.Flush();
-
                         //Réinitialise la position dans le stream de sortie
                         mStream.Position = 0;
 
@@ -61,7 +58,6 @@ namespace DalviVio
 
                         //Met les données déchiffrées dans une variable
                         String text = strReaderObj.ReadToEnd();
-                        swriterObj.Dispose();
                         strReaderObj.Dispose();
                         return text;
                     }
